@@ -1,0 +1,98 @@
+using System.Data;
+using System.Net;
+using System.Net.Sockets;
+using SqlServerStandIn;
+using Xunit;
+
+namespace SqlServerDB.Tests;
+
+/// <summary>The SQL Server stand-in, started once in this process on a free loopback port.</summary>
+public sealed class StandIn : IDisposable
+{
+    public readonly TdsServer Server = TdsServer.Start(0);
+
+    public string ConnectionString => "Data Source=127.0.0.1," + Server.Port + ";Initial Catalog=demo;User ID=sa;Password=x";
+
+    public void Dispose() => Server.Dispose();
+}
+
+public class DBConnectionTests : IClassFixture<StandIn>
+{
+    readonly StandIn standIn;
+
+    public DBConnectionTests(StandIn standIn) => this.standIn = standIn;
+
+    /// <summary>A connection, and a table of two people made through it.</summary>
+    DBConnection People(string table)
+    {
+        var db = new DBConnection(standIn.ConnectionString);
+        db.sql_query("CREATE TABLE " + table + " (Id INT IDENTITY(1,1) PRIMARY KEY, Name NVARCHAR(50), Age INT)");
+        db.sql_query("INSERT INTO " + table + " (Name, Age) VALUES (N'Ann', 30)");
+        db.sql_query("INSERT INTO " + table + " (Name, Age) VALUES ('Bob', 40)");
+        return db;
+    }
+
+    [Fact]
+    public void ConnectsWithAConnectionString()
+    {
+        using var db = new DBConnection(standIn.ConnectionString);
+        Assert.True(db.IsConnected());
+        Assert.Equal(("127.0.0.1," + standIn.Server.Port, "demo", "sa", "x"), (db.Server, db.Database, db.UserID, db.Password));
+        Assert.StartsWith("Data Source=127.0.0.1," + standIn.Server.Port + ";Initial Catalog=demo;User ID=sa", db.GetConnectionString());
+        Assert.Equal(15, db.GetConnectionTimeout());
+    }
+
+    [Fact]
+    public void InsertGivesItsIdentityAndUpdateItsCount()
+    {
+        var db = People("dbo.Inserted");
+        Assert.True(db.sql_query("INSERT INTO [dbo].[Inserted] (Name, Age) VALUES ('Cy', 50)"));
+        Assert.Equal(3, db.GetLastInsertedRowID());
+        Assert.True(db.sql_query("UPDATE Inserted SET Age = Age + 1 WHERE Age > 35"));
+        Assert.Equal(2, db.GetNumRecordsAffected());
+        Assert.Empty(db.sql_error());
+    }
+
+    [Fact]
+    public void SelectsATableARowAndAReader()
+    {
+        var db = People("Selected");
+        DataTable table = db.SelectTable("SELECT Id, Name, Age FROM Selected ORDER BY Id");
+        Assert.Equal(new object[] { 2, "Bob", 40 }, table.Rows[1].ItemArray);
+        Assert.Equal("Bob", db.SelectRow("SELECT Name FROM Selected WHERE Age > 35")["Name"]);
+        Assert.Null(db.SelectRow("SELECT Name FROM Selected WHERE Age > 99"));
+        Assert.Empty(db.sql_error());
+        var reader = db.SelectReader("SELECT Name FROM Selected ORDER BY Id");
+        Assert.True(reader.Read());
+        Assert.Equal("Ann", reader.GetString(0));
+    }
+
+    [Fact]
+    public void Counts()
+    {
+        var db = People("Counted");
+        Assert.Equal(1, db.Count("SELECT COUNT(*) FROM Counted WHERE Name = 'Ann'"));
+        Assert.Equal(-1, db.Count("SELECT Name FROM Counted WHERE Age > 99"));
+    }
+
+    [Fact]
+    public void ReportsTheLastError()
+    {
+        using var db = new DBConnection(standIn.ConnectionString);
+        Assert.False(db.sql_query("UPDATE Missing SET Age = 1"));
+        Assert.Equal(new[] { "no such table: Missing", "-2146232060" }, db.sql_error());
+        // CREATE TABLE runs, but ExecuteNonQuery gives -1 for it, as SQL Server makes it.
+        Assert.False(db.sql_query("CREATE TABLE Made (Id INT)"));
+        Assert.Equal(new[] { "Error inserting data into Database!" }, db.sql_error());
+        Assert.Equal(0, db.Count("SELECT COUNT(*) FROM Made"));
+        Assert.Empty(db.sql_error());
+
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var nowhere = new DBConnection("Data Source=127.0.0.1," + port + ";User ID=sa;Password=x;Connect Timeout=5");
+        Assert.False(nowhere.IsConnected());
+        Assert.Contains("error: 40", nowhere.sql_error()[0]);
+    }
+}
