@@ -284,7 +284,8 @@ namespace SqlServerDB
                     {
                         for (int i = 0; i < p.Count; i++)
                         {
-                            cmd.Parameters.Add(p[i]);
+                            // A parameter belongs to the caller's collection, so the command gets a copy.
+                            cmd.Parameters.Add(((ICloneable)p[i]).Clone());
                         }
 
                         //If an "INSERT INTO" query was run, get the latest inserted identity.
@@ -292,10 +293,10 @@ namespace SqlServerDB
                         {
                             //The scope identity or most recent inserted row
                             this.insertedID = Convert.ToInt32(cmd.ExecuteScalar());
-                            // Unlike the overload without parameters, the identity branch leaves
-                            // recordsAffected at its value from the previous call. No
+                            // As in the overload without parameters, this is fixed at 1. No
                             // SCOPE_IDENTITY is appended here, so the caller's query must contain
                             // it to take this branch.
+                            this.recordsAffected = 1;
                             if (this.insertedID < 0)
                             {
                                 //Error inserting data into Database!

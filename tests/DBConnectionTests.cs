@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.SqlClient;
 using System.Net;
 using System.Net.Sockets;
 using SqlServerStandIn;
@@ -73,6 +74,39 @@ public class DBConnectionTests : IClassFixture<StandIn>
         var db = People("Counted");
         Assert.Equal(1, db.Count("SELECT COUNT(*) FROM Counted WHERE Name = 'Ann'"));
         Assert.Equal(-1, db.Count("SELECT Name FROM Counted WHERE Age > 99"));
+    }
+
+    [Fact]
+    public void RunsAStatementWithParameters()
+    {
+        var db = People("Parameters");
+        db.sql_query("UPDATE Parameters SET Age = 1");
+        var parameters = new SqlCommand().Parameters;
+        parameters.Add(new SqlParameter("@name", SqlDbType.VarChar) { Value = "Cé" });
+        parameters.AddWithValue("@age", 22L);
+        Assert.True(db.sql_query("INSERT INTO Parameters (Name, Age) VALUES (@name, @age) SELECT SCOPE_IDENTITY()", parameters));
+        Assert.Equal((3, 1), (db.GetLastInsertedRowID(), db.GetNumRecordsAffected()));
+        Assert.Equal(new object[] { "Cé", 22 }, db.SelectRow("SELECT Name, Age FROM Parameters WHERE Id = 3").ItemArray);
+        parameters["@name"].Value = DBNull.Value;
+        Assert.True(db.sql_query("UPDATE Parameters SET Name = @name WHERE Age = @age", parameters));
+        Assert.Equal(1, db.Count("SELECT COUNT(*) FROM Parameters WHERE Name IS NULL"));
+    }
+
+    [Fact]
+    public void ChecksWhatExists()
+    {
+        var db = People("Existing");
+        db.sql_query("CREATE VIEW Elders AS SELECT Name FROM Existing WHERE Age > 35");
+        Assert.Equal((true, false, false), (db.IfTableExists("Existing"), db.IfTableExists("Elders"), db.IfTableExists("Nothing")));
+        Assert.Equal((true, false), (db.IfViewExists("Elders"), db.IfViewExists("Existing")));
+        Assert.Equal((true, true, false), (db.IfColumnExists("Existing", "Age"), db.IfColumnExists("Elders", "Name"), db.IfColumnExists("Existing", "Height")));
+    }
+
+    [Fact]
+    public void GivesATablesLastIdentity()
+    {
+        var db = People("Identities");
+        Assert.Equal(2, db.GetLastInsertedRowID("Identities"));
     }
 
     [Fact]
