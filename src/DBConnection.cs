@@ -714,10 +714,8 @@ namespace SqlServerDB
         {
             if (this.OpenConnection() == true)
             {
-                // The whole argument becomes one bracketed identifier, so "dbo.p" is sent as
-                // [dbo.p], a single name containing a dot. It is not split into schema dbo and
-                // procedure p as QuoteMultipartName would do.
-                string strquery = "DROP PROCEDURE [" + (strTableNameAndSchema == null ? null : strTableNameAndSchema.Replace("]", "]]")) + "]";
+                // Quoted as DropTable does, so "dbo.p" is sent as [dbo].[p].
+                string strquery = "DROP PROCEDURE " + QuoteMultipartName(strTableNameAndSchema);
 
                 try
                 {

@@ -110,6 +110,33 @@ public class DBConnectionTests : IClassFixture<StandIn>
     }
 
     [Fact]
+    public void ListsTablesAndProcedures()
+    {
+        var db = People("Listed");
+        db.sql_query("CREATE TABLE Listed_tracking (Id INT)");
+        db.sql_query("CREATE PROCEDURE dbo.ListPeople AS SELECT Name FROM Listed");
+        Assert.Contains("Listed", db.GetAllTables());
+        Assert.DoesNotContain("Listed_tracking", db.GetAllTables());
+        Assert.Contains("ListPeople", db.GetAllProcedures());
+    }
+
+    [Fact]
+    public void EmptiesAndDrops()
+    {
+        var db = People("Dropped");
+        db.sql_query("CREATE PROCEDURE DropPeople AS DELETE FROM Dropped");
+        Assert.True(db.DeleteTable("dbo.Dropped"));
+        Assert.Equal(0, db.Count("SELECT COUNT(*) FROM Dropped"));
+        Assert.True(db.DropTable("[dbo].[Dropped]"));
+        Assert.False(db.IfTableExists("Dropped"));
+        Assert.False(db.DropTable("dbo.Dropped"));
+        Assert.NotEmpty(db.sql_error());
+        Assert.True(db.DropProcedure("dbo.DropPeople"));
+        Assert.False(db.DropProcedure("dbo.DropPeople"));
+        Assert.StartsWith("Cannot drop the procedure 'DropPeople'", db.sql_error()[0]);
+    }
+
+    [Fact]
     public void ReportsTheLastError()
     {
         using var db = new DBConnection(standIn.ConnectionString);
