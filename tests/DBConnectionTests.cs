@@ -7,10 +7,10 @@ using Xunit;
 
 namespace SqlServerDB.Tests;
 
-/// <summary>The SQL Server stand-in, started once in this process on a free loopback port.</summary>
+/// <summary>The SQL Server stand-in, started once in this process on the loopback port whose key stubs/kerberos.sh makes.</summary>
 public sealed class StandIn : IDisposable
 {
-    public readonly TdsServer Server = TdsServer.Start(0);
+    public readonly TdsServer Server = TdsServer.Start(14330);
 
     public string ConnectionString => "Data Source=127.0.0.1," + Server.Port + ";Initial Catalog=demo;User ID=sa;Password=x";
 
@@ -41,6 +41,15 @@ public class DBConnectionTests : IClassFixture<StandIn>
         Assert.Equal(("127.0.0.1," + standIn.Server.Port, "demo", "sa", "x"), (db.Server, db.Database, db.UserID, db.Password));
         Assert.StartsWith("Data Source=127.0.0.1," + standIn.Server.Port + ";Initial Catalog=demo;User ID=sa", db.GetConnectionString());
         Assert.Equal(15, db.GetConnectionTimeout());
+    }
+
+    [Fact]
+    public void ConnectsWithServerDatabaseUserAndPassword()
+    {
+        using var db = new DBConnection("localhost,14330", "demo", "sa", "x");
+        Assert.True(db.IsConnected());
+        Assert.Equal(("localhost,14330", "demo", "sa", "x", 60), (db.Server, db.Database, db.UserID, db.Password, db.GetConnectionTimeout()));
+        Assert.Equal(2, db.SelectTable("SELECT 1 UNION SELECT 2").Rows.Count);
     }
 
     [Fact]

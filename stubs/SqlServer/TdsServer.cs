@@ -1,9 +1,10 @@
 // SQL Server stand-in (not SQL Server): a small TDS 7.4 server on 127.0.0.1 that answers what System.Data.SqlClient
 // sends for the library's calls and hands each statement to SQLite (Microsoft.Data.Sqlite), one database for the process.
-// Sign-in is not rebuilt: a SQL login is accepted as it is. No encryption.
+// Sign-in is not rebuilt: a SQL login is accepted as it is, a Kerberos one checked (stubs/kerberos.sh). No encryption.
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.Data.Sqlite;
@@ -68,6 +69,8 @@ public sealed class TdsServer : IDisposable
             for (var (type, message) = Read(stream); message != null; (type, message) = Read(stream))
             {
                 var reply = new BinaryWriter(new MemoryStream());
+                if (type == 0x11) // what a client says after the last SSPI token needs no answer
+                    continue;
                 if (type == 0x12)
                     Prelogin(reply);
                 else if (type == 0x10 && (packetSize = Login(stream, reply, message)) == 0)
@@ -128,12 +131,38 @@ public sealed class TdsServer : IDisposable
         ushort At(int offset) => BinaryPrimitives.ReadUInt16LittleEndian(m.AsSpan(offset));
         string database = Encoding.Unicode.GetString(m, At(68), At(70) * 2);
         int packetSize = BitConverter.ToInt32(m, 8);
+        if ((m[25] & 0x80) != 0 && !SignIn(stream, w, m.AsSpan(At(78), At(80)).ToArray(), packetSize))
+            return 0;
         Token(w, 0xE3, t => { t.Write((byte)1); BVarChar(t, database.Length > 0 ? database : "master"); BVarChar(t, "master"); });
         Token(w, 0xE3, t => { t.Write((byte)7); t.Write((byte)5); t.Write(Collation); t.Write((byte)0); });
         Token(w, 0xAD, t => { t.Write((byte)1); t.Write(new byte[] { 0x74, 0, 0, 4 }); BVarChar(t, "SQL Server stand-in"); t.Write(new byte[] { 16, 0, 0, 1 }); });
         Token(w, 0xE3, t => { t.Write((byte)4); BVarChar(t, packetSize.ToString()); BVarChar(t, "4096"); });
         WriteDone(w, Done, 0, 0, 0);
         return packetSize;
+    }
+
+    /// <summary>Integrated security: the client's SSPI data is checked against the keytab in KRB5_KTNAME.</summary>
+    static bool SignIn(Stream stream, BinaryWriter w, byte[] blob, int packetSize)
+    {
+        using var auth = new NegotiateAuthentication(new NegotiateAuthenticationServerOptions());
+        while (true)
+        {
+            byte[] reply = auth.GetOutgoingBlob(blob, out NegotiateAuthenticationStatusCode status);
+            if (status != NegotiateAuthenticationStatusCode.Completed && status != NegotiateAuthenticationStatusCode.ContinueNeeded)
+            {
+                WriteError(w, "Login failed. The login is from an untrusted domain and cannot be used with Integrated authentication.", 18452);
+                WriteDone(w, Done, Failed, 0, 0);
+                Send(stream, ((MemoryStream)w.BaseStream).ToArray(), packetSize);
+                return false;
+            }
+            if (reply?.Length > 0)
+                Token(w, 0xED, t => t.Write(reply));
+            if (status == NegotiateAuthenticationStatusCode.Completed)
+                return true;
+            Send(stream, ((MemoryStream)w.BaseStream).ToArray(), packetSize);
+            w.BaseStream.SetLength(0);
+            blob = Read(stream).Item2;
+        }
     }
 
     void Rpc(BinaryWriter w, byte[] m)
