@@ -2,12 +2,13 @@
 # Stand-in for Windows sign-in (integrated security): a throwaway Kerberos realm from Debian's krb5-kdc, its KDC on
 # loopback, not a domain controller. Usage: stubs/kerberos.sh COMMAND [ARG...]
 # Runs COMMAND with a ticket for the user "caller" and a keytab holding the SQL Server stand-in's service principal
-# MSSQLSvc/localhost:PORT for each port that the README and the tests use.
+# MSSQLSvc/localhost, as SqlClient asks for it at the default port, and MSSQLSvc/localhost:PORT for each port that the
+# README and the tests use.
 set -euo pipefail
 realm=SQLSERVERDB.TEST
 dir=/tmp/sqlserverdb-kerberos
 kdc_port=17088
-ports="1433 14330"
+services="MSSQLSvc/localhost MSSQLSvc/localhost:1433 MSSQLSvc/localhost:14330"
 
 if ! command -v krb5kdc >/dev/null || ! command -v kadmin.local >/dev/null || ! command -v kinit >/dev/null; then
     apt-get update -qq
@@ -47,12 +48,16 @@ EOF
 EOF
     kdb5_util -r $realm -P "$(head -c 16 /dev/urandom | base64)" create -s >/dev/null
     kadmin.local -q "addprinc -clearpolicy -pw caller caller" >/dev/null
-    for port in $ports; do
-        kadmin.local -q "addprinc -clearpolicy -randkey MSSQLSvc/localhost:$port" >/dev/null
-        kadmin.local -q "ktadd -k $dir/keytab MSSQLSvc/localhost:$port" >/dev/null
+    for service in $services; do
+        kadmin.local -q "addprinc -clearpolicy -randkey $service" >/dev/null
+        kadmin.local -q "ktadd -k $dir/keytab $service" >/dev/null
     done
     krb5kdc -P $dir/kdc.pid
 fi
 
-echo caller | kinit caller >/dev/null
+tries=0
+until echo caller | kinit caller >/dev/null 2>&1; do # the KDC may still be starting
+    ((++tries < 20)) || { echo "kerberos.sh: no ticket from the KDC on 127.0.0.1:$kdc_port" >&2; exit 1; }
+    sleep 0.5
+done
 exec "$@"
