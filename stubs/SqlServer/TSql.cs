@@ -59,9 +59,9 @@ static class TSql
         return u switch
         {
             "INSERT" or "UPDATE" or "DELETE" or "CREATE" or "DROP" => previous != "ON",
-            // INSERT ... SELECT, and a SELECT after a set operator or AS, go on the same statement.
+            // The SELECT of INSERT ... SELECT, and a SELECT after a set operator or AS, go on the same statement.
             "SELECT" => previous is not ("UNION" or "ALL" or "EXCEPT" or "INTERSECT" or "AS")
-                && !(Upper(current, 0) == "INSERT" && !current.Any(x => x.Equals("VALUES", StringComparison.OrdinalIgnoreCase))),
+                && !(Upper(current, 0) == "INSERT" && !current.Any(x => x.ToUpperInvariant() is "VALUES" or "SELECT")),
             _ => false,
         };
     }

@@ -68,9 +68,9 @@ public sealed class TdsServer : IDisposable
         {
             for (var (type, message) = Read(stream); message != null; (type, message) = Read(stream))
             {
-                var reply = new BinaryWriter(new MemoryStream());
                 if (type == 0x11) // what a client says after the last SSPI token needs no answer
                     continue;
+                var reply = new BinaryWriter(new MemoryStream());
                 if (type == 0x12)
                     Prelogin(reply);
                 else if (type == 0x10 && (packetSize = Login(stream, reply, message)) == 0)
@@ -79,8 +79,6 @@ public sealed class TdsServer : IDisposable
                     Execute(reply, Encoding.Unicode.GetString(message, BitConverter.ToInt32(message), message.Length - BitConverter.ToInt32(message)), null, Done);
                 else if (type == 0x03)
                     Rpc(reply, message);
-                else if (type == 0x06)
-                    WriteDone(reply, Done, 0x20, 0, 0);
                 Send(stream, ((MemoryStream)reply.BaseStream).ToArray(), packetSize);
             }
         }
@@ -89,7 +87,7 @@ public sealed class TdsServer : IDisposable
     }
 
     /// <summary>One message: its packets' type and their data joined, or null when the client has gone.</summary>
-    internal static (byte, byte[]) Read(Stream stream)
+    static (byte, byte[]) Read(Stream stream)
     {
         var data = new MemoryStream();
         var header = new byte[8];
@@ -105,13 +103,13 @@ public sealed class TdsServer : IDisposable
     }
 
     /// <summary>A reply message, in packets of at most packetSize bytes.</summary>
-    internal static void Send(Stream stream, byte[] data, int packetSize, byte type = 0x04)
+    static void Send(Stream stream, byte[] data, int packetSize)
     {
         int offset = 0, id = 1;
         do
         {
             int length = Math.Min(packetSize - 8, data.Length - offset);
-            var header = new byte[] { type, (byte)(offset + length == data.Length ? 1 : 0), 0, 0, 0, 0, (byte)id++, 0 };
+            var header = new byte[] { 0x04, (byte)(offset + length == data.Length ? 1 : 0), 0, 0, 0, 0, (byte)id++, 0 };
             BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(2), (ushort)(length + 8));
             stream.Write(header);
             stream.Write(data, offset, length);
@@ -245,7 +243,7 @@ public sealed class TdsServer : IDisposable
                 {
                     Run(w, statements[n], parameters, done, n < statements.Count - 1 ? More : more);
                 }
-                catch (Exception e) when (e is SqliteException or InvalidOperationException or FormatException)
+                catch (Exception e) when (e is SqliteException or InvalidOperationException)
                 {
                     WriteError(w, e is SqliteException ? e.Message[(e.Message.IndexOf(": ") + 3)..^2] : e.Message); // SQLite's own words
                     WriteDone(w, done, Failed | more, 0, 0);
@@ -355,7 +353,7 @@ public sealed class TdsServer : IDisposable
         w.Write(count);
     }
 
-    internal static void WriteError(BinaryWriter w, string message, int number = 50000) => Token(w, 0xAA, t =>
+    static void WriteError(BinaryWriter w, string message, int number = 50000) => Token(w, 0xAA, t =>
     {
         t.Write(number);
         t.Write((byte)1);
@@ -379,6 +377,7 @@ public sealed class TdsServer : IDisposable
 
     static void BVarChar(BinaryWriter w, string s)
     {
+        s = s.Length > 128 ? s[..128] : s; // a name's length, as SQL Server allows
         w.Write((byte)s.Length);
         w.Write(Encoding.Unicode.GetBytes(s));
     }
