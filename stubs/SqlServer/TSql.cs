@@ -97,7 +97,7 @@ static class TSql
             {
                 // The column keeps its name; its type and constraints become SQLite's counter, which starts at 1 and steps by 1.
                 int start = o.Count, level = 0;
-                while (!(level == 0 && o[start - 1] is "," or "(") )
+                while (!(level == 0 && o[start - 1] is "," or "("))
                     level += o[--start] == ")" ? 1 : o[start] == "(" ? -1 : 0;
                 o.RemoveRange(start + 1, o.Count - start - 1);
                 o.Add("INTEGER PRIMARY KEY AUTOINCREMENT");

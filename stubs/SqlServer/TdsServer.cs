@@ -75,8 +75,8 @@ public sealed class TdsServer : IDisposable
                     Prelogin(reply);
                 else if (type == 0x10 && (packetSize = Login(stream, reply, message)) == 0)
                     return;
-                else if (type == 0x01)
-                    Execute(reply, Encoding.Unicode.GetString(message, BitConverter.ToInt32(message), message.Length - BitConverter.ToInt32(message)), null, Done);
+                else if (type == 0x01) // the SQL text follows the ALL_HEADERS, whose length comes first
+                    Execute(reply, Encoding.Unicode.GetString(message.AsSpan(BitConverter.ToInt32(message))), null, Done);
                 else if (type == 0x03)
                     Rpc(reply, message);
                 Send(stream, ((MemoryStream)reply.BaseStream).ToArray(), packetSize);
@@ -323,10 +323,9 @@ public sealed class TdsServer : IDisposable
         if (kind is 'i' or 'l' or 'f')
         {
             w.Write((byte)(value is DBNull ? 0 : kind == 'i' ? 4 : 8));
-            if (value is DBNull) { }
-            else if (kind == 'i') w.Write((int)(long)value);
-            else if (kind == 'l') w.Write((long)value);
-            else w.Write(Convert.ToDouble(value));
+            if (value is not DBNull)
+                w.Write(kind == 'i' ? BitConverter.GetBytes((int)(long)value)
+                    : kind == 'l' ? BitConverter.GetBytes((long)value) : BitConverter.GetBytes(Convert.ToDouble(value)));
             return;
         }
         if (value is DBNull)
