@@ -783,6 +783,13 @@ namespace SqlServerDB
                     this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
                     this.CloseConnection();
                 }
+                catch (Exception ex)
+                {
+                    // A NULL IDENT_CURRENT (no such table, or no identity column) cannot be
+                    // converted, and is reported here.
+                    this.mysql_error = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
+                    this.CloseConnection();
+                }
             }
             // Zero means the open, the query or the read failed. The cached path above returns -1
             // instead.

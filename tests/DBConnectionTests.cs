@@ -116,6 +116,8 @@ public class DBConnectionTests : IClassFixture<StandIn>
     {
         var db = People("Identities");
         Assert.Equal(2, db.GetLastInsertedRowID("Identities"));
+        Assert.Equal(0, db.GetLastInsertedRowID("Missing"));
+        Assert.NotEmpty(db.sql_error());
     }
 
     [Fact]
