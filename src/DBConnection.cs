@@ -493,6 +493,7 @@ namespace SqlServerDB
                                     tableNames.Add(reader["name"].ToString());
                             }
 
+                            this.CloseConnection();
                             this.mysql_error = new string[] { };
                             return tableNames.ToArray();
                         }
@@ -500,6 +501,7 @@ namespace SqlServerDB
                         {
                             // A database with no tables returns null, not an empty array, and
                             // mysql_error keeps its previous value.
+                            this.CloseConnection();
                             return null;
                         }
 
@@ -540,11 +542,13 @@ namespace SqlServerDB
                             {
                                 tableNames.Add(reader["name"].ToString());
                             }
+                            this.CloseConnection();
                             this.mysql_error = new string[] { };
                             return tableNames.ToArray();
                         }
                         else
                         {
+                            this.CloseConnection();
                             return null;
                         }
                     }
@@ -626,6 +630,7 @@ namespace SqlServerDB
                     {
                         //Execute command
                         cmd.ExecuteNonQuery();
+                        this.CloseConnection();
                         this.mysql_error = new string[] { };
                         return true;
                     }
@@ -655,6 +660,7 @@ namespace SqlServerDB
                     {
                         //Execute command
                         cmd.ExecuteNonQuery();
+                        this.CloseConnection();
                         this.mysql_error = new string[] { };
                         return true;
                     }
@@ -724,6 +730,7 @@ namespace SqlServerDB
                     {
                         //Execute command
                         cmd.ExecuteNonQuery();
+                        this.CloseConnection();
                         this.mysql_error = new string[] { };
                         return true;
                     }
