@@ -69,8 +69,8 @@ namespace SqlServerDB
 
             // Connect Timeout=60 gives Open up to 60 seconds. GetConnectionTimeout reports this
             // value.
-            string STR = "Data Source=" + Server + ";Initial Catalog=" + Database + "; Trusted_Connection=True;User ID=" + UserID + ";Password=" + Password +";Connect Timeout=60";
-            Initialize(STR);
+            string connectionString = "Data Source=" + Server + ";Initial Catalog=" + Database + "; Trusted_Connection=True;User ID=" + UserID + ";Password=" + Password +";Connect Timeout=60";
+            Initialize(connectionString);
         }
 
         protected virtual void Dispose(bool disposing)
