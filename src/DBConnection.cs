@@ -130,7 +130,7 @@ namespace SqlServerDB
             {
                 // SqlException.ErrorCode is the HRESULT of the exception, not the SQL Server error
                 // number.
-                this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                 //When handling errors, you can use the SqlException class to catch SQL Server-specific exceptions and the 
                 //Exception class to catch the .NET common language runtime (CLR) exceptions that are thrown when another type of error occurs.
                 return false;
@@ -139,7 +139,7 @@ namespace SqlServerDB
             {
                 // Failures that are not SqlException are reported with SQL_ERROR_CODE in the
                 // second element.
-                this.mysql_error = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
+                this.lastError = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
                 return false;
             }
         }
@@ -157,7 +157,7 @@ namespace SqlServerDB
             }
             catch (SqlException ex)
             {
-                this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                 return false;
             }
         }
@@ -220,7 +220,7 @@ namespace SqlServerDB
                             {
                                 //Error inserting data into Database!
                                 Console.WriteLine("Error inserting data into Database!");
-                                this.mysql_error = new string[]{"Error inserting data into Database!"};
+                                this.lastError = new string[]{"Error inserting data into Database!"};
                                 return false;
                             }
                         }
@@ -235,13 +235,13 @@ namespace SqlServerDB
                             {
                                 //Error inserting data into Database!
                                 Console.WriteLine("Error inserting data into Database!");
-                                this.mysql_error = new string[]{"Error inserting data into Database!"};
+                                this.lastError = new string[]{"Error inserting data into Database!"};
                                 return false;
                             }
                         }
 
                         this.CloseConnection();
-                        this.mysql_error = new string[] { };
+                        this.lastError = new string[] { };
                         return true;
                     }
 
@@ -250,7 +250,7 @@ namespace SqlServerDB
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                    this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
 
                     //When handling errors, you can use the SqlException class to catch SQL Server-specific exceptions and the 
                     //Exception class to catch the .NET common language runtime (CLR) exceptions that are thrown when another type of error occurs.
@@ -260,7 +260,7 @@ namespace SqlServerDB
                 }
                 catch (Exception ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
+                    this.lastError = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
                     this.insertedID = -1;
                     this.recordsAffected = -1;
                     this.CloseConnection();
@@ -301,7 +301,7 @@ namespace SqlServerDB
                             {
                                 //Error inserting data into Database!
                                 Console.WriteLine("Error inserting data into Database!");
-                                this.mysql_error = new string[] { "Error inserting data into Database!" };
+                                this.lastError = new string[] { "Error inserting data into Database!" };
                                 return false;
                             }
                         }
@@ -313,20 +313,20 @@ namespace SqlServerDB
                             {
                                 //Error inserting data into Database!
                                 Console.WriteLine("Error inserting data into Database!");
-                                this.mysql_error = new string[] { "Error inserting data into Database!" };
+                                this.lastError = new string[] { "Error inserting data into Database!" };
                                 return false;
                             }
                         }
 
                         this.CloseConnection();
 
-                        this.mysql_error = new string[] { };
+                        this.lastError = new string[] { };
                         return true;
                     }
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                    this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                     //When handling errors, you can use the SqlException class to catch SQL Server-specific exceptions and the 
                     //Exception class to catch the .NET common language runtime (CLR) exceptions that are thrown when another type of error occurs.
                     this.insertedID = -1;
@@ -335,7 +335,7 @@ namespace SqlServerDB
                 }
                 catch (Exception ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
+                    this.lastError = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
                     this.insertedID = -1;
                     this.recordsAffected = -1;
                     this.CloseConnection();
@@ -347,21 +347,21 @@ namespace SqlServerDB
 
         /// <summary>
         /// Tells the user the errors from the last operation.  If an empty string/array is returned then no errors occured
-        /// mysql_error[0] = Error Msg
-        /// mysql_error[1] = Error Code
+        /// lastError[0] = Error Msg
+        /// lastError[1] = Error Code
         /// </summary>
         public string[] sql_error()
         {
             // This is null until an operation records a success or a failure. A successful
             // construction does not set it, so callers must allow for null as well as an empty
             // array.
-            return this.mysql_error;
+            return this.lastError;
         }
 
         /// <summary>
         /// Stores the error information when an operation fails
         /// </summary>
-        private String[] mysql_error;
+        private String[] lastError;
 
 
         /// <summary>
@@ -385,7 +385,7 @@ namespace SqlServerDB
                                 dataAdapter.Fill(data);
 
                                 this.CloseConnection();
-                                this.mysql_error = new string[] { };
+                                this.lastError = new string[] { };
                                 return data;
                             }
 
@@ -394,12 +394,12 @@ namespace SqlServerDB
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                    this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                     this.CloseConnection();
                 }
                 catch (Exception ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
+                    this.lastError = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
                     this.CloseConnection();
                 }
             }
@@ -435,11 +435,11 @@ namespace SqlServerDB
                     {
                         SqlDataReader reader = cmd.ExecuteReader();
                         // HasRows false gives null, which looks the same as a failure. On that
-                        // path mysql_error is not reset, so it still holds the result of the
+                        // path lastError is not reset, so it still holds the result of the
                         // previous operation.
                         if (reader != null && reader.FieldCount != 0 && reader.HasRows)
                         {
-                            this.mysql_error = new string[] { };
+                            this.lastError = new string[] { };
                             return reader;
                         }
                         else
@@ -450,12 +450,12 @@ namespace SqlServerDB
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                    this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                     this.CloseConnection();
                 }
                 catch (Exception ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
+                    this.lastError = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
                     this.CloseConnection();
                 }
             }
@@ -494,13 +494,13 @@ namespace SqlServerDB
                             }
 
                             this.CloseConnection();
-                            this.mysql_error = new string[] { };
+                            this.lastError = new string[] { };
                             return tableNames.ToArray();
                         }
                         else
                         {
                             // A database with no tables returns null, not an empty array, and
-                            // mysql_error keeps its previous value.
+                            // lastError keeps its previous value.
                             this.CloseConnection();
                             return null;
                         }
@@ -509,7 +509,7 @@ namespace SqlServerDB
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[]{ex.Message, ex.ErrorCode.ToString()};
+                    this.lastError = new string[]{ex.Message, ex.ErrorCode.ToString()};
                     this.CloseConnection();
                 }
 
@@ -543,7 +543,7 @@ namespace SqlServerDB
                                 tableNames.Add(reader["name"].ToString());
                             }
                             this.CloseConnection();
-                            this.mysql_error = new string[] { };
+                            this.lastError = new string[] { };
                             return tableNames.ToArray();
                         }
                         else
@@ -555,7 +555,7 @@ namespace SqlServerDB
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                    this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                     this.CloseConnection();
                 }
 
@@ -591,19 +591,19 @@ namespace SqlServerDB
                         Count = int.Parse(counted == null ? "" : counted.ToString());
 
                         this.CloseConnection();
-                        this.mysql_error = new string[] { };
+                        this.lastError = new string[] { };
                         return Count;
                     }
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                    this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                     this.CloseConnection();
                     return -1;
                 }
                 catch (Exception ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
+                    this.lastError = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
                     this.CloseConnection();
                     return -1;
                 }
@@ -631,13 +631,13 @@ namespace SqlServerDB
                         //Execute command
                         cmd.ExecuteNonQuery();
                         this.CloseConnection();
-                        this.mysql_error = new string[] { };
+                        this.lastError = new string[] { };
                         return true;
                     }
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                    this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                     this.CloseConnection();
                 }
             }
@@ -661,13 +661,13 @@ namespace SqlServerDB
                         //Execute command
                         cmd.ExecuteNonQuery();
                         this.CloseConnection();
-                        this.mysql_error = new string[] { };
+                        this.lastError = new string[] { };
                         return true;
                     }
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                    this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                     this.CloseConnection();
                 }
             }
@@ -731,13 +731,13 @@ namespace SqlServerDB
                         //Execute command
                         cmd.ExecuteNonQuery();
                         this.CloseConnection();
-                        this.mysql_error = new string[] { };
+                        this.lastError = new string[] { };
                         return true;
                     }
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                    this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                     this.CloseConnection();
                 }
             }
@@ -777,7 +777,7 @@ namespace SqlServerDB
                         SqlDataReader reader = cmd.ExecuteReader();
                         if (reader != null && reader.FieldCount != 0 && reader.HasRows)
                         {
-                            this.mysql_error = new string[] { };
+                            this.lastError = new string[] { };
                             while (reader.Read())
                             {
                                 return Convert.ToInt32(reader["identCurrent"]);
@@ -787,14 +787,14 @@ namespace SqlServerDB
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                    this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                     this.CloseConnection();
                 }
                 catch (Exception ex)
                 {
                     // A NULL IDENT_CURRENT (no such table, or no identity column) cannot be
                     // converted, and is reported here.
-                    this.mysql_error = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
+                    this.lastError = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
                     this.CloseConnection();
                 }
             }
@@ -839,18 +839,18 @@ namespace SqlServerDB
                         //close Connection
                         this.CloseConnection();
 
-                        this.mysql_error = new string[] { };
+                        this.lastError = new string[] { };
                         return Count > 0;
                     }
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                    this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                     this.CloseConnection();
                 }
                 catch (Exception ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
+                    this.lastError = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
                     this.CloseConnection();
                 }
             }
@@ -881,18 +881,18 @@ namespace SqlServerDB
                         //close Connection
                         this.CloseConnection();
 
-                        this.mysql_error = new string[] { };
+                        this.lastError = new string[] { };
                         return Count > 0;
                     }
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                    this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                     this.CloseConnection();
                 }
                 catch (Exception ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
+                    this.lastError = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
                     this.CloseConnection();
                 }
             }
@@ -924,18 +924,18 @@ namespace SqlServerDB
 
                         //close Connection
                         this.CloseConnection();
-                        this.mysql_error = new string[] { };
+                        this.lastError = new string[] { };
                         return Count > 0;
                     }
                 }
                 catch (SqlException ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, ex.ErrorCode.ToString() };
+                    this.lastError = new string[] { ex.Message, ex.ErrorCode.ToString() };
                     this.CloseConnection();
                 }
                 catch (Exception ex)
                 {
-                    this.mysql_error = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
+                    this.lastError = new string[] { ex.Message, SQL_ERROR_CODE.ToString() };
                     this.CloseConnection();
                 }
             }
